@@ -10,7 +10,7 @@ namespace LanShareScanner
     public static class IconFactory
     {
         /// <summary>
-        /// Builds an ICO file in memory with one PNG-compressed 32-bit image per size, so a single
+        /// Builds an ICO file in memory with one 32-bit image per size, so a single
         /// Icon carries 16, 32, 48 and 64 px versions.
         /// </summary>
         public static Icon CreateAppIcon()
@@ -32,8 +32,14 @@ namespace LanShareScanner
                 {
                     using (var ms = new MemoryStream())
                     {
-                        bmp.Save(ms, ImageFormat.Png);
-                        pngBytesList.Add(ms.ToArray());
+                        bmp.Save(ms, ImageFormat.Bmp);
+                        // An entry is the 32-bit BMP without its 14-byte file header, its height
+                        // doubled for the 1-bit AND mask that follows (all zero: alpha gives the
+                        // transparency). Mono's Icon reads only such entries, not PNG ones.
+                        var dib = new byte[ms.Length - 14 + (bmp.Width + 31) / 32 * 4 * bmp.Height];
+                        Array.Copy(ms.ToArray(), 14, dib, 0, (int)ms.Length - 14);
+                        BitConverter.GetBytes(bmp.Height * 2).CopyTo(dib, 8);
+                        pngBytesList.Add(dib);
                     }
                 }
 
@@ -55,7 +61,7 @@ namespace LanShareScanner
                     // One colour plane, 32 bits per pixel.
                     icoStream.Write(BitConverter.GetBytes((short)1), 0, 2);
                     icoStream.Write(BitConverter.GetBytes((short)32), 0, 2);
-                    // Each offset is absolute and accumulates the earlier PNG lengths, so the data
+                    // Each offset is absolute and accumulates the earlier image lengths, so the data
                     // below must be appended in the same order as the entries.
                     icoStream.Write(BitConverter.GetBytes(pngBytesList[i].Length), 0, 4);
                     icoStream.Write(BitConverter.GetBytes(dataOffset), 0, 4);

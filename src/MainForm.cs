@@ -1027,6 +1027,7 @@ namespace LanShareScanner
             tvHosts.SelectedNode = node;
             string data = node.Tag != null ? node.Tag.ToString() : "";
             // The menu is only for host nodes. Share nodes, which contain "|", get none.
+            tvHosts.ContextMenuStrip = null;
             if (data.Contains("|") == false)
             {
                 _selectedHost = data;
