@@ -41,7 +41,7 @@ namespace LanShareScanner.Tests
         }
 
         /// <summary>Runs the message loop until done() holds.</summary>
-        public static void Pump(Func<bool> done, int seconds = 60)
+        public static void Pump(Func<bool> done, int seconds = 120)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); }

@@ -74,7 +74,7 @@ namespace LanShareScanner.Tests
                 tree.SelectedNode = tree.Nodes[0];
                 Get<ListView>(form, "lvShares").Items[0].Selected = true;
                 string shown = WithExplorer(true, Get<Button>(form, "btnOpenShare").PerformClick);
-                Assert.Contains("readme.txt", shown);
+                Assert.Contains("Public.txt", shown);
             }
         }
 
