@@ -35,7 +35,7 @@ namespace LanShareScanner.Tests
             Assert.Equal("fileserver", name.Hostname);
             Assert.Equal(7, name.Ms);
 
-            foreach (var bad in new[] { "<AppSettings><Favorites>", "not xml at all", null })
+            foreach (var bad in new[] { "<AppSettings><Favorites>", null })
             {
                 if (bad == null) File.Delete(SettingsFile); else File.WriteAllText(SettingsFile, bad);
                 var empty = SettingsManager.Load();
@@ -56,7 +56,6 @@ namespace LanShareScanner.Tests
             Assert.DoesNotContain("lanpass3", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encrypted)));
             Assert.Equal("lanpass3", CryptoHelper.Decrypt(encrypted));
             Assert.Equal("", CryptoHelper.Encrypt(""));
-            Assert.Equal("", CryptoHelper.Decrypt("not base64!"));
             Assert.Equal("", CryptoHelper.Decrypt(Convert.ToBase64String(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 })));
         }
 

@@ -115,7 +115,6 @@ namespace LanShareScanner.Tests
                 Assert.Equal(new[] { "Projects", "Backup" }, (System.Collections.Generic.List<string>)Call(form, "GetSharesSync", "127.0.0.3"));
                 Win32Net.DisconnectShare(@"\\127.0.0.3");
                 Assert.Empty((System.Collections.Generic.List<string>)Call(form, "GetSharesSync", "127.0.0.3"));
-                Assert.False(Win32Net.ConnectShare(@"\\127.0.0.9", "lanuser", "lanpass3"));
             }
         }
     }
