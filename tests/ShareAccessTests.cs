@@ -17,18 +17,22 @@ namespace LanShareScanner.Tests
         static string WithExplorer(bool listing, Action act)
         {
             string path = Environment.GetEnvironmentVariable("PATH");
-            string stubs = path.Split(':').First(d => File.Exists(Path.Combine(d, "explorer.exe")));
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
             string shown = Path.Combine(dir, "shown.txt");
-            string explorer = Path.Combine(dir, "explorer.exe");
-            File.WriteAllText(explorer, "#!/bin/sh\nexec '" + stubs + "/explorer.exe' \"$@\" > '" + shown + "' 2>&1\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + explorer).WaitForExit();
+            if (listing)
+            {
+                string stubs = path.Split(':').First(d => File.Exists(Path.Combine(d, "explorer.exe")));
+                string explorer = Path.Combine(dir, "explorer.exe");
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(explorer, "#!/bin/sh\nexec '" + stubs + "/explorer.exe' \"$@\" > '" + shown + "' 2>&1\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + explorer).WaitForExit();
+            }
             Environment.SetEnvironmentVariable("PATH", listing ? dir + ":" + path : "/usr/bin:/bin");
             try { act(); }
             finally { Environment.SetEnvironmentVariable("PATH", path); }
-            if (listing) Pump(() => File.Exists(shown) && File.ReadAllText(shown).Contains("blocks"), 20);
-            return listing ? File.ReadAllText(shown) : null;
+            if (!listing) return null;
+            Pump(() => File.Exists(shown) && File.ReadAllText(shown).Contains("blocks"), 20);
+            return File.ReadAllText(shown);
         }
 
         [Fact]
