@@ -24,7 +24,8 @@ namespace LanShareScanner
             }
             catch
             {
-                return Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
+                // The password is never stored unprotected; Decrypt gives "" for it either way.
+                return "";
             }
         }
 

@@ -41,6 +41,7 @@ namespace LanShareScanner
                         BitConverter.GetBytes(bmp.Height * 2).CopyTo(dib, 8);
                         pngBytesList.Add(dib);
                     }
+                    bmp.Dispose();
                 }
 
                 // The first image starts after the 6-byte header plus one 16-byte entry per image:

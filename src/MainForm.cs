@@ -537,7 +537,7 @@ namespace LanShareScanner
             // stop taking new addresses.
             if (_scanningAll) _ctsAll.Cancel();
 
-            _scanResultsAll.Clear();
+            _scanResultsAll = new Dictionary<string, List<string>>();
             lvShares.Items.Clear();
             tvHosts.Nodes.Clear();
             lvHostnames.Items.Clear();
@@ -557,6 +557,9 @@ namespace LanShareScanner
                 targets.Add(subnet + "." + i);
 
             SetStatus("正在扫描 " + subnet + ".1 ~ .254 ...");
+            // Each scan fills its own dictionary; UI updates from a scan that a newer one replaced
+            // are dropped.
+            var results = _scanResultsAll;
 
             ThreadPool.QueueUserWorkItem(delegate
             {
@@ -604,6 +607,7 @@ namespace LanShareScanner
                                             // than duplicated.
                                             this.BeginInvoke((Action)delegate
                                             {
+                                                if (token != _ctsAll.Token) return;
                                                 bool exists = false;
                                                 foreach (ListViewItem item in lvHostnames.Items)
                                                 {
@@ -627,7 +631,7 @@ namespace LanShareScanner
                                             // Several tasks write to the dictionary at once, hence
                                             // the lock. The tree is rebuilt after each find, so
                                             // results appear while the scan is still running.
-                                            lock (_scanResultsAll) { _scanResultsAll[ipCopy] = shares; }
+                                            lock (results) { results[ipCopy] = shares; }
                                             lock (lk) { found++; }
                                             this.BeginInvoke((Action)(() => RefreshAllTree()));
                                         }
@@ -645,6 +649,7 @@ namespace LanShareScanner
                                 lock (lk) { done++; doneNow = done; foundNow = found; }
                                 this.BeginInvoke((Action)delegate
                                 {
+                                    if (token != _ctsAll.Token) return;
                                     // Clamped to Maximum so the bar never goes past 254.
                                     if (progressBar.Value < 254) progressBar.Value = Math.Min(doneNow, progressBar.Maximum);
                                     SetStatus(string.Format("扫描 {0}/254 ... 发现 {1} 台有共享", doneNow, foundNow));
@@ -660,6 +665,7 @@ namespace LanShareScanner
 
                 this.BeginInvoke((Action)delegate
                 {
+                    if (token != _ctsAll.Token) return;
                     _scanningAll = false;
                     btnScan.Enabled = true;
                     UpdateStopBtn();
@@ -717,7 +723,7 @@ namespace LanShareScanner
             // Same pattern as the full scan, but with at most 20 in flight. The targets are only
             // the saved favourites, and _scanResultsAll is left untouched.
             if (_scanningFav) _ctsFav.Cancel();
-            _scanResultsFav.Clear();
+            _scanResultsFav = new Dictionary<string, List<string>>();
             progressBar.Minimum = 0;
             progressBar.Maximum = _settings.Favorites.Count;
             progressBar.Value = 0;
@@ -731,6 +737,7 @@ namespace LanShareScanner
             // what is enumerated.
             var targets = new List<string>(_settings.Favorites);
             SetStatus("正在扫描收藏的 " + targets.Count + " 台主机...");
+            var results = _scanResultsFav;
 
             ThreadPool.QueueUserWorkItem(delegate
             {
@@ -755,7 +762,7 @@ namespace LanShareScanner
                                 var shares = GetSharesSync(ipCopy);
                                 if (shares.Count > 0)
                                 {
-                                    lock (_scanResultsFav) { _scanResultsFav[ipCopy] = shares; }
+                                    lock (results) { results[ipCopy] = shares; }
                                     lock (lk) { found++; }
                                     this.BeginInvoke((Action)(() => RefreshFavList()));
                                 }
@@ -769,6 +776,7 @@ namespace LanShareScanner
                                 int total = targets.Count;
                                 this.BeginInvoke((Action)delegate
                                 {
+                                    if (token != _ctsFav.Token) return;
                                     // The bar maximum equals the favourites count taken at start,
                                     // which is also total.
                                     if (progressBar.Value < total) progressBar.Value = doneNow;
@@ -782,6 +790,7 @@ namespace LanShareScanner
                 }
                 this.BeginInvoke((Action)delegate
                 {
+                    if (token != _ctsFav.Token) return;
                     _scanningFav = false;
                     btnScanFav.Enabled = true;
                     UpdateStopBtn();
@@ -857,7 +866,8 @@ namespace LanShareScanner
 
         /// <summary>
         /// Only lines after the dashed separator line are considered, up to the completion message
-        /// in Chinese or English. Each kept line contributes its first whitespace-separated token.
+        /// in Chinese or English. Each kept line contributes the text before its type (Disk, Print or
+        /// IPC), so a name may hold spaces; a line without one gives its first token.
         /// </summary>
         private List<string> ParseNetView(string output)
         {
@@ -874,7 +884,8 @@ namespace LanShareScanner
                 var parts = t.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length > 0 && !parts[0].StartsWith("---"))
                 {
-                    string name = parts[0];
+                    var typed = System.Text.RegularExpressions.Regex.Match(t, @"^(.+?)\s+(Disk|Print|IPC)(\s|$)");
+                    string name = typed.Success ? typed.Groups[1].Value : parts[0];
                     // 过滤美元符号默认共享
                     if (name.EndsWith("$")) continue;
                     // 过滤打印机
@@ -899,7 +910,8 @@ namespace LanShareScanner
 
             tvHosts.BeginUpdate();
             tvHosts.Nodes.Clear();
-            var ips = new List<string>(_scanResultsAll.Keys);
+            List<string> ips;
+            lock (_scanResultsAll) ips = new List<string>(_scanResultsAll.Keys);
             ips.Sort(StringComparer.OrdinalIgnoreCase);
             foreach (string ip in ips)
             {
@@ -909,7 +921,8 @@ namespace LanShareScanner
                 hostNode.ImageKey = isFav ? "star_on" : "host";
                 hostNode.SelectedImageKey = isFav ? "star_on" : "host";
                 hostNode.NodeFont = new Font("Microsoft YaHei UI", 11f, isFav ? FontStyle.Bold : FontStyle.Regular);
-                var shares = _scanResultsAll[ip];
+                List<string> shares;
+                lock (_scanResultsAll) shares = _scanResultsAll[ip];
                 hostNode.Text = ip + " (" + shares.Count + ")";
                 foreach (string share in shares)
                 {
@@ -937,6 +950,7 @@ namespace LanShareScanner
                 item.ImageKey = "star_on";
                 // The favourites scan count takes priority, then the full scan count. "-" means
                 // neither scan found shares on that host.
+                lock (_scanResultsFav) lock (_scanResultsAll)
                 if (_scanResultsFav.ContainsKey(ip))
                     item.SubItems.Add(_scanResultsFav[ip].Count.ToString());
                 else if (_scanResultsAll.ContainsKey(ip))
@@ -974,7 +988,9 @@ namespace LanShareScanner
             _selectedShare = null;
             // The same precedence as RefreshFavList: favourites scan results first, then the full
             // scan.
-            var results = _scanResultsFav.ContainsKey(ip) ? _scanResultsFav : _scanResultsAll;
+            Dictionary<string, List<string>> results;
+            lock (_scanResultsFav) results = _scanResultsFav.ContainsKey(ip) ? _scanResultsFav : _scanResultsAll;
+            lock (results)
             if (results.ContainsKey(ip)) ShowShares(ip, results[ip]);
             else lvShares.Items.Clear();
         }
@@ -1014,6 +1030,7 @@ namespace LanShareScanner
             {
                 _selectedHost = data;
                 _selectedShare = null;
+                lock (_scanResultsAll)
                 if (_scanResultsAll.ContainsKey(data)) ShowShares(data, _scanResultsAll[data]);
                 else lvShares.Items.Clear();
             }
@@ -1022,12 +1039,14 @@ namespace LanShareScanner
         private void OnTreeMouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Right) return;
+            // The menu is only for host nodes. Share nodes, which contain "|", get none.
+            // Nor does empty space; the last host's menu is released first.
+            if (tvHosts.ContextMenuStrip != null) tvHosts.ContextMenuStrip.Dispose();
+            tvHosts.ContextMenuStrip = null;
             var node = tvHosts.GetNodeAt(e.Location);
             if (node == null) return;
             tvHosts.SelectedNode = node;
             string data = node.Tag != null ? node.Tag.ToString() : "";
-            // The menu is only for host nodes. Share nodes, which contain "|", get none.
-            tvHosts.ContextMenuStrip = null;
             if (data.Contains("|") == false)
             {
                 _selectedHost = data;
@@ -1130,7 +1149,7 @@ namespace LanShareScanner
         {
             // The credential prompt is used only when starting Explorer throws. Access errors
             // reported by Explorer itself do not reach here.
-            try { System.Diagnostics.Process.Start("explorer.exe", uncPath); }
+            try { System.Diagnostics.Process.Start("explorer.exe", "\"" + uncPath + "\""); }
             catch { if (!string.IsNullOrEmpty(host)) TryConnectWithCredential(host, uncPath); }
         }
 
@@ -1159,7 +1178,7 @@ namespace LanShareScanner
                             });
                             SettingsManager.Save(_settings);
                         }
-                        try { System.Diagnostics.Process.Start("explorer.exe", uncPath); } catch { }
+                        try { System.Diagnostics.Process.Start("explorer.exe", "\"" + uncPath + "\""); } catch { }
                     }
                     else
                         MessageBox.Show("连接失败，请检查用户名或密码", "连接失败", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -64,7 +64,8 @@ namespace LanShareScanner
 
         /// <summary>
         /// Any failure, including a missing file, malformed XML or an IO error, returns default
-        /// settings with empty lists. The directory is created as a side effect.
+        /// settings with empty lists. The directory is created as a side effect. A file that is there
+        /// but can't be read is first copied to settings.xml.bak, so the next Save does not destroy it.
         /// </summary>
         public static AppSettings Load()
         {
@@ -82,11 +83,15 @@ namespace LanShareScanner
                 using (var fs = new FileStream(SettingsPath, FileMode.Open))
                     return (AppSettings)serializer.Deserialize(fs);
             }
-            catch { return new AppSettings(); }
+            catch
+            {
+                try { if (File.Exists(SettingsPath)) File.Copy(SettingsPath, SettingsPath + ".bak", true); } catch { }
+                return new AppSettings();
+            }
         }
 
         /// <summary>
-        /// Errors are swallowed, so callers cannot tell whether the settings were written.
+        /// An error is shown in a message box, so the user learns that the settings were not written.
         /// </summary>
         public static void Save(AppSettings settings)
         {
@@ -101,7 +106,11 @@ namespace LanShareScanner
                 using (var fs = new FileStream(SettingsPath, FileMode.Create))
                     serializer.Serialize(fs, settings);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("设置保存失败：" + ex.Message, "错误",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            }
         }
     }
 }

@@ -66,7 +66,7 @@ namespace LanShareScanner.Tests
                 ScanAll(form, "127.0.0");
                 var host = Get<TreeView>(form, "tvHosts").Nodes.Cast<TreeNode>().Single();
                 Assert.Equal("127.0.0.2 (2)", host.Text);
-                Assert.Equal(new[] { "Public", "Docs" }, host.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "Public", "Team Docs" }, host.Nodes.Cast<TreeNode>().Select(n => n.Text));
                 var names = Get<ListView>(form, "lvHostnames");
                 Assert.Equal(new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3" }, Rows(names, 0));
                 Assert.Equal(new[] { "localhost", "fileserver", "secure-nas" }, Rows(names, 1));
@@ -76,7 +76,7 @@ namespace LanShareScanner.Tests
 
                 var saved = SettingsManager.Load();
                 Assert.Equal("127.0.0", saved.LastSubnet);
-                Assert.Equal(new[] { "Public", "Docs" }, saved.SavedResults.Single(r => r.IP == "127.0.0.2").Shares);
+                Assert.Equal(new[] { "Public", "Team Docs" }, saved.SavedResults.Single(r => r.IP == "127.0.0.2").Shares);
                 Assert.Equal(new[] { "localhost", "fileserver", "secure-nas" }, saved.SavedHostnames.Select(h => h.Hostname));
             }
         }
@@ -97,6 +97,15 @@ namespace LanShareScanner.Tests
                 Assert.False(Get<Button>(form, "btnStop").Enabled);
                 Pump(() => Status(form).StartsWith("扫描完成"));
                 Assert.InRange(progress.Value, 1, 200);
+
+                // A scan started again before the stopped one ends is not cut short by its end.
+                Get<Button>(form, "btnScan").PerformClick();
+                Pump(() => progress.Value > 0);
+                Get<Button>(form, "btnStop").PerformClick();
+                Get<Button>(form, "btnScan").PerformClick();
+                Pump(() => Status(form).StartsWith("扫描完成"));
+                Assert.Equal(254, progress.Value);
+                Assert.Equal("127.0.0.2 (2)", Get<TreeView>(form, "tvHosts").Nodes.Cast<TreeNode>().Single().Text);
             }
         }
 
@@ -176,7 +185,7 @@ namespace LanShareScanner.Tests
 
                 Get<TabControl>(form, "tabLeft").SelectedIndex = 2;
                 Get<ListView>(form, "lvFavHosts").Items[0].Selected = true;
-                Assert.Equal(new[] { "Public", "Docs" }, Rows(shares, 0));
+                Assert.Equal(new[] { "Public", "Team Docs" }, Rows(shares, 0));
             }
         }
 
@@ -214,8 +223,8 @@ namespace LanShareScanner.Tests
                 const string english = "Shared resources at \\\\HOST\r\n\r\nShare name  Type   Used as  Comment\r\n\r\n" +
                     "-------------------------------------------------------------------------------\r\n" +
                     "ADMIN$      Disk            Remote Admin\r\nPublic      Disk\r\nHP_Laser    Print           Office\r\n" +
-                    "MyPrinter   Print\r\nDocs        Disk            Team documents\r\nThe command completed successfully.\r\nLate  Disk\r\n";
-                Assert.Equal(new[] { "Public", "Docs" }, (List<string>)Call(form, "ParseNetView", english));
+                    "MyPrinter   Print\r\nTeam Docs   Disk            Team documents\r\nThe command completed successfully.\r\nLate  Disk\r\n";
+                Assert.Equal(new[] { "Public", "Team Docs" }, (List<string>)Call(form, "ParseNetView", english));
                 const string chinese = "在 \\\\HOST 的共享资源\n\n共享名  类型  使用为  注释\n\n" +
                     "───────────────────────────────\n资料    Disk\nIPC$    IPC   远程 IPC\n命令成功完成。\n后来  Disk\n";
                 Assert.Equal(new[] { "资料" }, (List<string>)Call(form, "ParseNetView", chinese));

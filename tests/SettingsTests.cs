@@ -39,6 +39,7 @@ namespace LanShareScanner.Tests
             {
                 if (bad == null) File.Delete(SettingsFile); else File.WriteAllText(SettingsFile, bad);
                 var empty = SettingsManager.Load();
+                if (bad != null) Assert.Equal(bad, File.ReadAllText(SettingsFile + ".bak"));
                 Assert.Empty(empty.Favorites);
                 Assert.Empty(empty.Credentials);
                 Assert.Empty(empty.SavedResults);

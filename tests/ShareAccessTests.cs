@@ -71,14 +71,14 @@ namespace LanShareScanner.Tests
         public void OpenShareStartsExplorerOnTheChosenShare()
         {
             var saved = new AppSettings();
-            saved.SavedResults.Add(new ScanResultEntry { IP = "127.0.0.2", Shares = { "Public", "Docs" } });
+            saved.SavedResults.Add(new ScanResultEntry { IP = "127.0.0.2", Shares = { "Public", "Team Docs" } });
             using (var form = Start(saved))
             {
                 var tree = Get<TreeView>(form, "tvHosts");
                 tree.SelectedNode = tree.Nodes[0];
-                Get<ListView>(form, "lvShares").Items[0].Selected = true;
+                Get<ListView>(form, "lvShares").Items[1].Selected = true;
                 string shown = WithExplorer(true, Get<Button>(form, "btnOpenShare").PerformClick);
-                Assert.Contains("Public.txt", shown);
+                Assert.Contains("Team Docs.txt", shown);
             }
         }
 
