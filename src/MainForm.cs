@@ -803,7 +803,8 @@ namespace LanShareScanner
         private void OnStopClick(object sender, EventArgs e)
         {
             // Cancel only stops new work. Tasks already in progress finish, and each scan's
-            // completion block later resets its own flag and button again.
+            // completion block later resets its own flag and button again, unless a newer scan has
+            // replaced it.
             if (_ctsAll != null && _scanningAll) _ctsAll.Cancel();
             if (_ctsFav != null && _scanningFav) _ctsFav.Cancel();
             _scanningAll = false;
