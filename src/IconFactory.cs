@@ -27,7 +27,7 @@ namespace LanShareScanner
                 icoStream.Write(new byte[] { 0, 0, 1, 0 }, 0, 4);
                 icoStream.Write(BitConverter.GetBytes((short)count), 0, 2);
 
-                var pngBytesList = new List<byte[]>();
+                var imageBytesList = new List<byte[]>();
                 foreach (var bmp in bmps)
                 {
                     using (var ms = new MemoryStream())
@@ -39,7 +39,7 @@ namespace LanShareScanner
                         var dib = new byte[ms.Length - 14 + (bmp.Width + 31) / 32 * 4 * bmp.Height];
                         Array.Copy(ms.ToArray(), 14, dib, 0, (int)ms.Length - 14);
                         BitConverter.GetBytes(bmp.Height * 2).CopyTo(dib, 8);
-                        pngBytesList.Add(dib);
+                        imageBytesList.Add(dib);
                     }
                     bmp.Dispose();
                 }
@@ -49,7 +49,7 @@ namespace LanShareScanner
                 int dataOffset = 6 + count * 16;
                 for (int i = 0; i < count; i++)
                 {
-                    // sizes[i] matches bmps[i] and pngBytesList[i] because all three were built in
+                    // sizes[i] matches bmps[i] and imageBytesList[i] because all three were built in
                     // the same order.
                     int s = sizes[i];
                     // A width or height byte of 0 stands for 256. All sizes here are below 256, so
@@ -64,11 +64,11 @@ namespace LanShareScanner
                     icoStream.Write(BitConverter.GetBytes((short)32), 0, 2);
                     // Each offset is absolute and accumulates the earlier image lengths, so the data
                     // below must be appended in the same order as the entries.
-                    icoStream.Write(BitConverter.GetBytes(pngBytesList[i].Length), 0, 4);
+                    icoStream.Write(BitConverter.GetBytes(imageBytesList[i].Length), 0, 4);
                     icoStream.Write(BitConverter.GetBytes(dataOffset), 0, 4);
-                    dataOffset += pngBytesList[i].Length;
+                    dataOffset += imageBytesList[i].Length;
                 }
-                foreach (var png in pngBytesList) icoStream.Write(png, 0, png.Length);
+                foreach (var image in imageBytesList) icoStream.Write(image, 0, image.Length);
 
                 // The Icon constructor reads from the current position, so the stream is rewound
                 // after writing.
