@@ -314,12 +314,12 @@ namespace LanShareScanner
             AcceptButton = btnOK; CancelButton = btnCancel;
         }
 
-        private Button MakeBtn(string t, Color c, int x, int y)
+        private Button MakeBtn(string text, Color color, int x, int y)
         {
             var b = new Button
             {
-                Text = t, Location = new Point(x, y), Size = new Size(88, 30),
-                FlatStyle = FlatStyle.Flat, BackColor = c, ForeColor = Color.White,
+                Text = text, Location = new Point(x, y), Size = new Size(88, 30),
+                FlatStyle = FlatStyle.Flat, BackColor = color, ForeColor = Color.White,
                 Font = new Font("Microsoft YaHei UI", 9F, FontStyle.Bold),
                 Cursor = Cursors.Hand
             };
