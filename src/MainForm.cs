@@ -494,8 +494,7 @@ namespace LanShareScanner
         /// <summary>获取干净的纯净网段字符串（如 "192.168.1"）——用于计算扫描目标</summary>
         private string GetCleanSubnet()
         {
-            string text = cmbSubnet.Text.Trim();
-            string s = text.TrimEnd('.');
+            string s = cmbSubnet.Text.Trim().TrimEnd('.');
             if (s.Contains("["))
                 s = s.Substring(0, s.IndexOf("[")).Trim().TrimEnd('.');
             return s;
@@ -599,9 +598,6 @@ namespace LanShareScanner
                                         try { hostName = System.Net.Dns.GetHostEntry(ipCopy).HostName; } catch { }
                                         if (!string.IsNullOrEmpty(hostName))
                                         {
-                                            string ipH = ipCopy;
-                                            string hnH = hostName;
-                                            long msH = ms;
                                             // ListView changes run on the UI thread. An IP already
                                             // listed has its name and latency overwritten rather
                                             // than duplicated.
@@ -611,14 +607,14 @@ namespace LanShareScanner
                                                 bool exists = false;
                                                 foreach (ListViewItem item in lvHostnames.Items)
                                                 {
-                                                    if (item.Text == ipH)
-                                                    { item.SubItems[1].Text = hnH; item.SubItems[2].Text = msH.ToString(); exists = true; break; }
+                                                    if (item.Text == ipCopy)
+                                                    { item.SubItems[1].Text = hostName; item.SubItems[2].Text = ms.ToString(); exists = true; break; }
                                                 }
                                                 if (!exists)
                                                 {
-                                                    var itm = new ListViewItem(ipH);
-                                                    itm.SubItems.Add(hnH);
-                                                    itm.SubItems.Add(msH.ToString());
+                                                    var itm = new ListViewItem(ipCopy);
+                                                    itm.SubItems.Add(hostName);
+                                                    itm.SubItems.Add(ms.ToString());
                                                     itm.ImageKey = "hostname";
                                                     lvHostnames.Items.Add(itm);
                                                 }
@@ -1059,14 +1055,13 @@ namespace LanShareScanner
         {
             var menu = new ContextMenuStrip();
             bool isFav = _settings.Favorites.Contains(ip);
-            var ipCopy = ip;
             menu.Items.Add(isFav ? "取消收藏" : "添加到收藏", null,
-                delegate { ToggleFavorite(ipCopy); });
+                delegate { ToggleFavorite(ip); });
             menu.Items.Add("设置访问密码", null,
-                delegate { SetCredentialFor(ipCopy); });
+                delegate { SetCredentialFor(ip); });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("浏览共享文件夹", null,
-                delegate { OpenUncPath(@"\\" + ipCopy, ipCopy); });
+                delegate { OpenUncPath(@"\\" + ip, ip); });
             // Assigned on mouse down, so the tree shows this host's menu when the right click
             // completes. A new menu is built for each click.
             tvHosts.ContextMenuStrip = menu;
@@ -1202,21 +1197,20 @@ namespace LanShareScanner
             CredentialEntry existing = null;
             foreach (var c in _settings.Credentials)
                 if (c.Host == host) { existing = c; break; }
-            var ipCopy = host;
             using (var dlg = new CredentialDialog(host, existing != null ? existing.Username : ""))
             {
                 // Cancelling the dialog, or leaving the save option unticked, leaves the stored
                 // credentials unchanged.
                 if (dlg.ShowDialog() == DialogResult.OK && dlg.SaveCredential)
                 {
-                    _settings.Credentials.RemoveAll(c => c.Host == ipCopy);
+                    _settings.Credentials.RemoveAll(c => c.Host == host);
                     _settings.Credentials.Add(new CredentialEntry
                     {
-                        Host = ipCopy, Username = dlg.Username,
+                        Host = host, Username = dlg.Username,
                         EncryptedPassword = CryptoHelper.Encrypt(dlg.Password)
                     });
                     SettingsManager.Save(_settings);
-                    SetStatus("已保存 " + ipCopy + " 的访问凭据");
+                    SetStatus("已保存 " + host + " 的访问凭据");
                 }
             }
         }
