@@ -886,8 +886,8 @@ namespace LanShareScanner
                     // 过滤美元符号默认共享
                     if (name.EndsWith("$")) continue;
                     // 过滤打印机
-                    string n2 = name.ToLower();
-                    if (n2.Contains("print") || n2.Contains("prnp") || n2.StartsWith("hp_")) continue;
+                    string lowerName = name.ToLower();
+                    if (lowerName.Contains("print") || lowerName.Contains("prnp") || lowerName.StartsWith("hp_")) continue;
                     result.Add(name);
                 }
             }
